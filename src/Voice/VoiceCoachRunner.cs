@@ -74,7 +74,7 @@ namespace TELTATRO.CRM.Infrastructure.Voice
                     surfaceType: AgentCode,
                     source: "ourcrm-voice-coach",
                     systemContext: BuildSystemContext(context),
-                    cancellationToken: ct);
+                    ct: ct);
                 var parsed = Parse(response.Reply);
                 parsed.ConversationID = response.ConversationID;
                 parsed.Model = response.Model;
