@@ -1,3 +1,4 @@
+using Dapper;
 using MySqlConnector;
 using TELTATRO.CRM.Infrastructure.DataAccess;
 
@@ -16,6 +17,13 @@ public static class Db
 		var conn = new MySqlConnection(ConnectionString);
 		conn.Open();
 		return conn;
+	}
+
+	/// <summary>Runs the CREATE TABLE script that ships with the library.</summary>
+	public static void EnsureDefinedListTable()
+	{
+		using var conn = Open();
+		conn.Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "DataAccess", "DefinedList.sql")));
 	}
 
 	/// <summary>A name no other test or run uses.</summary>
