@@ -21,7 +21,7 @@ namespace TELTATRO.Data.Core.DapperContrib.TypeHandlers
 		public void SetValue(IDbDataParameter parameter, object value)
 		{
 			parameter.DbType = DbType.String;
-			parameter.Value = value == null ? DBNull.Value : JsonConvert.SerializeObject(value);
+			parameter.Value = JsonConvert.SerializeObject(value);
 		}
 
 		public object? Parse(Type destinationType, object value) => JsonConvert.DeserializeObject(value.ToString()!, destinationType);
