@@ -30,6 +30,6 @@ fi
 
 mariadb --socket="$SOCKET" -e "
 	CREATE DATABASE IF NOT EXISTS crm;
-	CREATE USER IF NOT EXISTS 'crm'@'%' IDENTIFIED BY 'crm';
-	GRANT ALL ON crm.* TO 'crm'@'%';"
+	CREATE USER IF NOT EXISTS 'crm'@'localhost' IDENTIFIED BY 'crm';
+	GRANT ALL ON crm.* TO 'crm'@'localhost';"
 echo "MariaDB is up on port $PORT (database crm, user crm)."
