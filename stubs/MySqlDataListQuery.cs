@@ -18,19 +18,11 @@ public class MySqlDataListQuery : IDataListQuery
 
 	public MySqlDataListQuery(IReadOnlyDictionary<string, string> connectionStrings) => _connectionStrings = connectionStrings;
 
-	public async Task<IEnumerable<IDictionary<string, object>>> GetByFieldValue(string dataStoreName, string tableName, string fieldName, string value)
-	{
-		using var conn = Connect(dataStoreName);
-		var rows = await conn.QueryAsync($"SELECT * FROM `{tableName}` WHERE `{fieldName}` = @value", new { value });
-		return rows.Cast<IDictionary<string, object>>().ToList();
-	}
+	public Task<IEnumerable<IDictionary<string, object>>> GetByFieldValue(string dataStoreName, string tableName, string fieldName, string value)
+		=> Rows(dataStoreName, $"SELECT * FROM `{tableName}` WHERE `{fieldName}` = @value", new { value });
 
 	public async Task<IEnumerable<IDictionary<string, object>>?> GetDataListByQuery(string dataStoreName, string query)
-	{
-		using var conn = Connect(dataStoreName);
-		var rows = await conn.QueryAsync(ToSql(query));
-		return rows.Cast<IDictionary<string, object>>().ToList();
-	}
+		=> await Rows(dataStoreName, ToSql(query));
 
 	/// <summary>The first column of the first row, or default when there is no row or it holds NULL.</summary>
 	public async Task<T> GetScalar<T>(string dataStoreName, string query)
@@ -40,6 +32,13 @@ public class MySqlDataListQuery : IDataListQuery
 	}
 
 	private MySqlConnection Connect(string dataStoreName) => new(_connectionStrings[dataStoreName]);
+
+	/// <summary>Each row as column name → value.</summary>
+	private async Task<IEnumerable<IDictionary<string, object>>> Rows(string dataStoreName, string sql, object? param = null)
+	{
+		using var conn = Connect(dataStoreName);
+		return (await conn.QueryAsync(sql, param)).Cast<IDictionary<string, object>>().ToList();
+	}
 
 	private static string ToSql(string query)
 	{
