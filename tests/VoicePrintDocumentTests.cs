@@ -21,7 +21,8 @@ public class VoicePrintDocumentTests
 
 		profile.CorePatterns = "[]";
 		profile.Examples = "not json";
-		Assert.DoesNotContain("## Core Patterns", VoicePrintDocument.Build(profile));
-		Assert.DoesNotContain("## Examples", VoicePrintDocument.Build(profile));
+		document = VoicePrintDocument.Build(profile);
+		Assert.DoesNotContain("## Core Patterns", document);
+		Assert.DoesNotContain("## Examples", document);
 	}
 }

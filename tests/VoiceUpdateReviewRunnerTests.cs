@@ -51,7 +51,10 @@ public class VoiceUpdateReviewRunnerTests
 	{
 		const string badShape = "The voice editor's answer wasn't in the expected shape. Try again.";
 		foreach (var reply in new[] { "not json", """{"summary": "no verdict"}""", """{"verdict": "Maybe"}""", """{"verdict": "Approved", "edits": [{"op": 1}]}""" })
-			Assert.Equal((badShape, 4), (VoiceUpdateReviewRunner.Parse(reply, 4).Error, VoiceUpdateReviewRunner.Parse(reply, 4).ProfileVersion));
+		{
+			var bad = VoiceUpdateReviewRunner.Parse(reply, 4);
+			Assert.Equal((badShape, 4), (bad.Error, bad.ProfileVersion));
+		}
 
 		var review = VoiceUpdateReviewRunner.Parse("""{"verdict": "conflict", "conflicts": [{"existingText": "No emojis.", "reason": "clashes"}], "edits": "none"}""", 4);
 		Assert.Equal((VoiceUpdateVerdict.Conflict, null, "", 0), (review.Verdict, review.Error, review.Summary, review.Edits.Count));
