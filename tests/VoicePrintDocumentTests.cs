@@ -24,5 +24,12 @@ public class VoicePrintDocumentTests
 		document = VoicePrintDocument.Build(profile);
 		Assert.DoesNotContain("## Core Patterns", document);
 		Assert.DoesNotContain("## Examples", document);
+
+		// A bare value item or a non-string field is no rule text or name.
+		profile.CorePatterns = """[{"name": 5, "description": "Lead with the ask."}]""";
+		profile.StyleRules = """["Be brief.", {"rule": 7}, {"rule": "Short sentences."}]""";
+		document = VoicePrintDocument.Build(profile);
+		Assert.Contains("## Core Patterns (DO this)\n\n- Lead with the ask.\n", document);
+		Assert.Contains("## Style Rules\n\n- Short sentences.\n", document);
 	}
 }

@@ -26,7 +26,7 @@ public class VoiceRewriteRunnerTests
 		foreach (var reply in new[] { null, "no json here", "[1]", """{"rewrite": 3}""", """{"rewrite": "   "}""" })
 			Assert.Equal(badShape, VoiceRewriteRunner.Parse(reply).Error);
 
-		var parsed = VoiceRewriteRunner.Parse("""Here: {"rewrite": " Done. ", "applied": [{"list": "styleRules", "id": "s"}, {"list": "", "id": "x"}, 5, null]}""");
+		var parsed = VoiceRewriteRunner.Parse("""Here: {"rewrite": " Done. ", "applied": [{"list": "styleRules", "id": "s"}, {"list": "", "id": "x"}, {"list": null, "id": "y"}, {"list": "styleRules", "id": null}, 5, null]}""");
 		Assert.Equal(("Done.", null), (parsed.Rewrite, parsed.Error));
 		Assert.Equal(["s"], parsed.Applied.Select(a => a.ID));
 		Assert.Empty(VoiceRewriteRunner.Parse("""{"rewrite": "Done.", "applied": "all"}""").Applied);

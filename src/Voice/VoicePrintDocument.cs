@@ -81,10 +81,11 @@ $@"Rewrite the text I give you so it reads as if {owner} wrote it. Everything af
             var lines = new System.Collections.Generic.List<string>();
             foreach (var node in VoiceProfileEdits.ParseList(json))
             {
-                // Items without text are skipped. A name, when present, is bolded before the text.
-                var text = node?[textProperty]?.GetValue<string>()?.Trim();
+                // Items without text are skipped, and a field that is not a string counts as absent.
+                // A name, when present, is bolded before the text.
+                var text = (node as JsonObject)?[textProperty] is JsonValue textValue && textValue.TryGetValue<string>(out var textString) ? textString.Trim() : null;
                 if (string.IsNullOrEmpty(text)) continue;
-                var name = nameProperty is null ? null : node?[nameProperty]?.GetValue<string>()?.Trim();
+                var name = nameProperty is null ? null : node[nameProperty] is JsonValue nameValue && nameValue.TryGetValue<string>(out var nameString) ? nameString.Trim() : null;
                 lines.Add(string.IsNullOrEmpty(name) ? "- " + text : "- **" + name + ":** " + text);
             }
             return string.Join("\n", lines);

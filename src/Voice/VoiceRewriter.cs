@@ -112,8 +112,8 @@ public class VoiceRewriteRunner
 			try
 			{
 				var use = JsonSerializer.Deserialize<VoicePatternUse>(item);
-				// A JSON null element deserializes to null and is dropped.
-				if (use != null && use.List.Length > 0 && use.ID.Length > 0) applied.Add(use);
+				// A JSON null element deserializes to null and is dropped, as is a null list or id.
+				if (use != null && use.List?.Length > 0 && use.ID?.Length > 0) applied.Add(use);
 			}
 			catch (JsonException)
 			{
