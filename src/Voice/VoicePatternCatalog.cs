@@ -91,7 +91,7 @@ namespace TELTATRO.CRM.Infrastructure.Voice
         private static IEnumerable<string> HeadingLines(string content)
             => (content ?? "").Split('\n').Select(l => l.TrimEnd('\r').Trim()).Where(IsHeadingLine);
 
-        private static string ReadString(JsonObject item, string property)
+        internal static string ReadString(JsonObject item, string property)
             => item[property] is JsonValue value && value.TryGetValue<string>(out var text) ? text.Trim() : "";
 
         /// <summary>

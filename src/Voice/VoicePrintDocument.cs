@@ -79,13 +79,13 @@ $@"Rewrite the text I give you so it reads as if {owner} wrote it. Everything af
         private static string ListItems(string json, string nameProperty, string textProperty)
         {
             var lines = new System.Collections.Generic.List<string>();
-            foreach (var node in VoiceProfileEdits.ParseList(json))
+            foreach (var node in VoiceProfileEdits.ParseList(json).OfType<JsonObject>())
             {
                 // Items without text are skipped, and a field that is not a string counts as absent.
                 // A name, when present, is bolded before the text.
-                var text = (node as JsonObject)?[textProperty] is JsonValue textValue && textValue.TryGetValue<string>(out var textString) ? textString.Trim() : null;
+                var text = VoicePatternCatalog.ReadString(node, textProperty);
                 if (string.IsNullOrEmpty(text)) continue;
-                var name = nameProperty is null ? null : node[nameProperty] is JsonValue nameValue && nameValue.TryGetValue<string>(out var nameString) ? nameString.Trim() : null;
+                var name = nameProperty is null ? null : VoicePatternCatalog.ReadString(node, nameProperty);
                 lines.Add(string.IsNullOrEmpty(name) ? "- " + text : "- **" + name + ":** " + text);
             }
             return string.Join("\n", lines);
