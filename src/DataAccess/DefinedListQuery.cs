@@ -29,16 +29,15 @@ public class DefinedListQuery
 		string query =
 			$"-select DefinedListValue,DefinedListDescription -from definedlist -where DefinedListType='{Quote( definedListType )}' AND ExternalSystemID='{Quote( externalSystemID )}'";
 
-		var contexts = await _dataListQuery.GetDataListByQuery( _dataStoreName, query );
+		var rows = await _dataListQuery.GetDataListByQuery( _dataStoreName, query );
 		// OrEmpty turns a null result into no rows. If several rows share the ID, the first is
 		// returned.
-		return contexts.OrEmpty().ToSelectListItems( "DefinedListValue", "DefinedListDescription" ).FirstOrDefault();
+		return rows.OrEmpty().ToSelectListItems( "DefinedListValue", "DefinedListDescription" ).FirstOrDefault();
 	}
 	public async Task<string> GetExternalSystemIDForValue( string definedListType, string value )
 	{
 		string query = $"-select ExternalSystemID -from definedlist -where DefinedListType='{Quote( definedListType )}' AND DefinedListValue='{Quote( value )}'";
-		var result = await _dataListQuery.GetScalar<string>( _dataStoreName, query );
-		return result;
+		return await _dataListQuery.GetScalar<string>( _dataStoreName, query );
 	}
 
 	/// <summary>

@@ -92,8 +92,8 @@ public class SchedulingPreferencesRepository
         ", new { id = SingleRowId });
         // Reads again so the returned defaults come from the database rather than the C#
         // initialisers. QueryFirstAsync throws if the row is still missing.
-        return (await conn.QueryFirstAsync<SchedulingPreferencesRecord>(
-            "SELECT * FROM SchedulingPreferences WHERE Id = @id", new { id = SingleRowId }))!;
+        return await conn.QueryFirstAsync<SchedulingPreferencesRecord>(
+            "SELECT * FROM SchedulingPreferences WHERE Id = @id", new { id = SingleRowId });
     }
 
     public async Task<SchedulingPreferencesRecord> UpdateAsync(SchedulingPreferencesRecord rec, string? updatedBy)
