@@ -106,7 +106,7 @@ namespace TELTATRO.CRM.Infrastructure.Voice
                 ["aiRewrite"] = context.AIRewrite,
                 ["userEdit"] = context.UserEdit,
                 // The citation contract's first half: the codes this rewrite applied, each with its note.
-                ["applied"] = System.Text.Json.JsonSerializer.SerializeToNode(context.Applied),
+                ["applied"] = JsonSerializer.SerializeToNode(context.Applied),
                 ["profile"] = VoiceProfilePayload.Build(context.Profile)
             };
             return "## Rewrite under discussion\n" + payload.ToJsonString();
@@ -132,7 +132,7 @@ namespace TELTATRO.CRM.Infrastructure.Voice
             var root = doc.RootElement;
 
             if (root.TryGetProperty("patternFeedback", out var feedbackArray)
-                && feedbackArray.ValueKind == System.Text.Json.JsonValueKind.Array)
+                && feedbackArray.ValueKind == JsonValueKind.Array)
                 foreach (var item in feedbackArray.EnumerateArray())
                 {
                     // One malformed entry (a verdict from an older prompt, a wrong shape) must not
@@ -147,14 +147,14 @@ namespace TELTATRO.CRM.Infrastructure.Voice
                             && feedback.Verdict is VoicePatternFeedback.Working or VoicePatternFeedback.NotWorking)
                             result.PatternFeedback.Add(feedback);
                     }
-                    catch (System.Text.Json.JsonException) { }
+                    catch (JsonException) { }
                 }
 
             // Only non-blank strings are kept, trimmed. Duplicates and order are preserved.
             if (root.TryGetProperty("proposedUpdates", out var updatesArray)
-                && updatesArray.ValueKind == System.Text.Json.JsonValueKind.Array)
+                && updatesArray.ValueKind == JsonValueKind.Array)
                 result.ProposedUpdates = [.. updatesArray.EnumerateArray()
-                    .Where(e => e.ValueKind == System.Text.Json.JsonValueKind.String)
+                    .Where(e => e.ValueKind == JsonValueKind.String)
                     .Select(e => e.GetString()!.Trim())
                     .Where(s => s.Length > 0)];
 

@@ -29,8 +29,8 @@ namespace TELTATRO.CRM.Infrastructure.Voice
             // The list name matches in any case, but IDs compare exactly after trimming.
             if (string.Equals(list, SectionList, StringComparison.OrdinalIgnoreCase))
             {
-                // A section ID is the whole trimmed heading line, hashes included, e.g. "##
-                // Openings".
+                // A section ID is the whole trimmed heading line, hashes included, e.g.
+                // "## Openings".
                 var heading = HeadingLines(profile.Content).FirstOrDefault(h => h == trimmedID);
                 if (heading is null) return null;
                 var title = heading.TrimStart('#').Trim();
@@ -81,9 +81,9 @@ namespace TELTATRO.CRM.Infrastructure.Voice
             SectionElementPrefix + Slug(headingLine.TrimStart('#')) + (occurrence > 1 ? $"-{occurrence}" : "");
 
         public static bool IsRuleElementID(string elementID)
-            => elementID?.StartsWith(RuleElementPrefix, System.StringComparison.Ordinal) == true;
+            => elementID?.StartsWith(RuleElementPrefix, StringComparison.Ordinal) == true;
         public static bool IsSectionElementID(string elementID)
-            => elementID?.StartsWith(SectionElementPrefix, System.StringComparison.Ordinal) == true;
+            => elementID?.StartsWith(SectionElementPrefix, StringComparison.Ordinal) == true;
 
         /// <summary>A heading names a section only with a space after the hashes: "#Heading" is not one.</summary>
         public static bool IsHeadingLine(string line) => line.StartsWith('#') && line.TrimStart('#').StartsWith(' ');

@@ -78,7 +78,7 @@ $@"Rewrite the text I give you so it reads as if {owner} wrote it. Everything af
 
         private static string ListItems(string json, string nameProperty, string textProperty)
         {
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             foreach (var node in VoiceProfileEdits.ParseList(json).OfType<JsonObject>())
             {
                 // Items without text are skipped, and a field that is not a string counts as absent.
@@ -93,7 +93,7 @@ $@"Rewrite the text I give you so it reads as if {owner} wrote it. Everything af
 
         private static string ExampleBlocks(string json)
         {
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             foreach (var node in VoiceProfileEdits.ParseList(json))
             {
                 // An object example lists each non-blank field as "**key:** value", and a bare

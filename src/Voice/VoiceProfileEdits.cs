@@ -239,7 +239,7 @@ public static class VoiceProfileEdits
 		// the first match wins.
 		return list.FirstOrDefault(n => n is JsonObject obj
 			&& obj["id"] is { } id && id.GetValueKind() == JsonValueKind.String
-			&& obj["id"]!.GetValue<string>() == ruleID.Trim());
+			&& id.GetValue<string>() == ruleID.Trim());
 	}
 
 	/// <summary>corePatterns rules carry a name + description; the other two lists carry a bare rule.</summary>
