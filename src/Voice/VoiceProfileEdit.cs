@@ -4,32 +4,32 @@ namespace TELTATRO.CRM.Infrastructure.Voice
 {
     /// <summary>
     /// One reviewer-proposed profile edit. Op determines which fields apply:
-    /// replace_content / append_content → Text; add|update|remove on
+    /// replace / insert_after (with Anchor) and append → Text; add_rule|update_rule|remove_rule on
     /// corePatterns|antiPatterns|styleRules → List plus that list's own fields (ID / name / text).
     /// </summary>
     public class VoiceProfileEdit
     {
-        /// <summary>replace_content | append_content | add | update | remove</summary>
+        /// <summary>replace | insert_after | append | add_rule | update_rule | remove_rule</summary>
         [JsonPropertyName("op")]
         public string Op { get; set; } = "";
 
-        /// <summary>replace_content: text in content to replace. append_content: text or markdown section to add at the end.</summary>
+        /// <summary>replace: text in content to replace. insert_after: text on the line the new text goes after.</summary>
         [JsonPropertyName("anchor")]
         public string Anchor { get; set; }
 
-        /// <summary>replace_content / append_content: the new content.</summary>
+        /// <summary>replace / insert_after / append: the new content.</summary>
         [JsonPropertyName("text")]
         public string Text { get; set; }
 
-        /// <summary>add | update | remove: corePatterns | antiPatterns | styleRules</summary>
+        /// <summary>add_rule | update_rule | remove_rule: corePatterns | antiPatterns | styleRules</summary>
         [JsonPropertyName("list")]
         public string List { get; set; }
 
-        /// <summary>update | remove: short memorable identifier from the existing item, e.g. "opening-line"</summary>
+        /// <summary>update_rule | remove_rule: short memorable identifier from the existing item, e.g. "opening-line"</summary>
         [JsonPropertyName("id")]
         public string ID { get; set; }
 
-        /// <summary>add: short memorable name for the new item, e.g. "Opening line" (corePatterns only)</summary>
+        /// <summary>add_rule: short memorable name for the new item, e.g. "Opening line" (corePatterns only)</summary>
         [JsonPropertyName("name")]
         public string Name { get; set; }
     }
